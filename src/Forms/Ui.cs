@@ -54,7 +54,7 @@ internal static class Ui
         MessageBox.Show(owner, message, "Welvatro", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
 
     /// <summary>Simple single-line input dialog. Returns null if cancelled.</summary>
-    public static string Prompt(IWin32Window owner, string title, string label, bool password = false)
+    public static string Prompt(IWin32Window owner, string title, string label, bool secret = false)
     {
         using var form = new Form
         {
@@ -66,7 +66,7 @@ internal static class Ui
             ClientSize = new System.Drawing.Size(420, 130),
         };
         var lbl = new Label { Text = label, Left = 16, Top = 16, Width = 380, AutoSize = false, Height = 20 };
-        var input = Field(16, 44, 386, password);
+        var input = Field(16, 44, 386, secret);
         var ok = PrimaryButton("OK", 90);
         ok.Left = 212;
         ok.Top = 82;
