@@ -13,7 +13,6 @@ internal static class NetFrameworkExtensions
         /// <summary>A grey hint shown while the box is empty, as a label inside the box.</summary>
         public string PlaceholderText
         {
-            get => box.Controls.OfType<PlaceholderLabel>().FirstOrDefault()?.Text ?? "";
             set
             {
                 var hint = box.Controls.OfType<PlaceholderLabel>().FirstOrDefault();

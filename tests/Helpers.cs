@@ -75,13 +75,11 @@ internal sealed class Dialogs : IDisposable
         _timer.Start();
     }
 
-    public bool Done => _steps.Count == 0;
-
     public void Dispose()
     {
         _timer.Dispose();
         Assert.Empty(Unexpected);
-        Assert.True(Done, "Not every expected dialog showed.");
+        Assert.True(_steps.Count == 0, "Not every expected dialog showed.");
     }
 
     /// <summary>Closes a message box (or any dialog) with the given answer.</summary>
