@@ -44,7 +44,7 @@ public static class RemoteLauncher
         }
 
         using var process = Process.Start(start) ?? throw new InvalidOperationException("The program did not start: " + path);
-        if (tool != RemoteTool.RustDesk && hasPassword)
+        if (start.RedirectStandardInput)
         {
             process.StandardInput.WriteLine(password);
             process.StandardInput.Close();
