@@ -90,8 +90,13 @@ public class MainTests
         Assert.Empty(Reread().Clients[0].Pcs);
 
         Select(main, "Nimal");
-        using (new Dialogs(Answer(DialogResult.Yes)))
+        using (var dialogs = new Dialogs(Answer(DialogResult.Yes), Answer(DialogResult.OK)))
+        {
             ClickTool(main, "Delete");
+            Assert.Equal("Nothing selected", Field<Label>(main, "_title").Text);
+            ClickTool(main, "Add PC");
+            Assert.Equal("Select a client first.", dialogs.Messages.Last());
+        }
         Assert.Equal("Ravi", Reread().Clients.Single().Name);
     }
 

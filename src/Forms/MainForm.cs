@@ -340,8 +340,8 @@ public class MainForm : Form, IMessageFilter
         _tree.EndUpdate();
 
         // Set after EndUpdate. Assigning SelectedNode raises AfterSelect, which refreshes the
-        // details card.
-        if (toSelect is not null) _tree.SelectedNode = toSelect;
+        // details card. Null clears a selection that is not in the rebuilt tree.
+        _tree.SelectedNode = toSelect;
 
         // The total always counts the whole vault. The search filter only changes the "showing"
         // part.
