@@ -147,6 +147,7 @@ public class MainTests
     {
         var vault = Vault(_ => { });
         Assert.True(vault.TryUnlock("secret1"));
+        vault.LogConnection(vault.Store.Clients[0], vault.Store.Clients[0].Pcs[0]);
         var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dscbak");
         vault.ExportBackup(file, "backup1");
         vault.Store.Clients[0].City = "Kandy town";
@@ -160,6 +161,7 @@ public class MainTests
         var merged = Reread().Clients;
         Assert.Equal(3, merged.Count);
         Assert.Equal("", merged.Single(c => c.Name == "Ravi").City);
+        Assert.Single(Reread().Logs);
 
         Assert.Equal(2, vault.ImportBackup(file, "backup1", replaceAll: true));
         Assert.Equal(new[] { "Ravi", "Nimal" }, Reread().Clients.Select(c => c.Name));

@@ -195,9 +195,9 @@ public class Vault
                 if (existing != null) Store.Clients.Remove(existing);
                 Store.Clients.Add(c);
             }
-            // Logs are appended without de-duplication, so importing the same backup twice
-            // duplicates its log entries.
-            Store.Logs.AddRange(incoming.Logs);
+            // A log entry already present (same PC, same time) is not added again, so merging the
+            // same backup twice keeps one copy of its history.
+            Store.Logs.AddRange(incoming.Logs.Where(l => !Store.Logs.Any(x => x.PcId == l.PcId && x.At == l.At)).ToList());
         }
         Save();
         // The count is of clients in the backup, not of clients newly added.
