@@ -52,22 +52,28 @@ public class StartTests
     {
         var vault = Sandbox.ExistingVault("secret1");
         var openAtLogin = new List<bool>();
+        Form? mainForm = null;
         using (new Dialogs(
             login => Login(login, "secret1"),
             main => ClickTool(main, "Lock"),
             login => { openAtLogin.Add(vault.IsOpen); Login(login, "secret1"); },
             main => Call(main, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.L)),
             login => { openAtLogin.Add(vault.IsOpen); Login(login, "secret1"); },
-            main =>
+            main => { mainForm = main; ClickTool(main, "Add client"); },
+            edit =>
             {
-                // Ten minutes (the default) without a key or a mouse move.
-                SetField(main, "_lastActivity", DateTime.Now.AddMinutes(-10));
-                Call(main, "CheckIdle", main, EventArgs.Empty);
+                // Ten minutes (the default) without a key or a mouse move, with a dialog open.
+                Set(edit, "_name", "Kamal");
+                SetField(mainForm!, "_lastActivity", DateTime.Now.AddMinutes(-10));
+                Call(mainForm!, "CheckIdle", mainForm!, EventArgs.Empty);
             },
             login => { openAtLogin.Add(vault.IsOpen); login.Close(); }))
         {
             Program.Run(vault);
         }
         Assert.Equal(new[] { false, false, false }, openAtLogin);
+        var reread = new Data.Vault();
+        Assert.True(reread.TryUnlock("secret1"));
+        Assert.Empty(reread.Store.Clients);
     }
 }

@@ -659,7 +659,15 @@ public class MainForm : Form, IMessageFilter
             // Stop the timer before closing so a later tick cannot call LockNow a second time
             // while the form is closing.
             _idleTimer.Stop();
-            LockNow();
+            // The window cannot close under a modal dialog, so open dialogs are cancelled first
+            // (nothing from them is saved) and the lock follows once the last of them has gone.
+            var dialogs = Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList();
+            foreach (var dialog in dialogs)
+            {
+                dialog.HandleDestroyed += (_, _) => { if (!dialogs.Any(d => d.Modal)) BeginInvoke(new Action(LockNow)); };
+                dialog.DialogResult = DialogResult.Cancel;
+            }
+            if (dialogs.Count == 0) LockNow();
         }
     }
 
