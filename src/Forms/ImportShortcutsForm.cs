@@ -74,8 +74,8 @@ public class ImportShortcutsForm : Form
 
         Controls.AddRange(new Control[]
         {
-            Ui.Caption("Folder", 16, 16), _folder, browse, scan,
-            Ui.Caption("Put in group", 16, 48), _group,
+            _folder, Ui.Caption("Folder", 16, 16), browse, scan,
+            _group, Ui.Caption("Put in group", 16, 48),
             hint, _list, _summary, selectAll, selectNone, importBtn, close
         });
         CancelButton = close;

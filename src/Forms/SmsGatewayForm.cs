@@ -49,7 +49,7 @@ public class SmsGatewayForm : Form
         // value.
         _headerValue.TextChanged += (_, _) => _headerValue.Tag = null;
 
-        var hint = new Label { Text = "Use {to} for the number and {text} for the message. Example:\nhttps://api.provider.com/send?key=ABC123&to={to}&msg={text}", Left = 120, Top = 200, Width = 400, Height = 30, ForeColor = Color.Gray, Font = new Font("Segoe UI", 7.5f) };
+        var hint = new Label { Text = "Use {to} for the number and {text} for the message. Example:\nhttps://api.provider.com/send?key=ABC123&to={to}&msg={text}", Left = 120, Top = 200, Width = 400, Height = 30, ForeColor = Color.Gray, Font = new Font("Segoe UI", 7.5f), UseMnemonic = false };
         var bodyHint = new Label { Text = "POST body (leave empty for GET)", Left = 120, Top = 262, Width = 400, Height = 16, ForeColor = Color.Gray, Font = new Font("Segoe UI", 7.5f) };
         var info2 = new Label { Text = "Works with Veevotech, BulkSMS.pk, Twilio, or any corporate SMS API.\nEach SMS is charged by the provider - email costs nothing.", Left = 20, Top = 288, Width = 500, Height = 34, ForeColor = Color.FromArgb(70, 70, 70), Font = new Font("Segoe UI", 8f) };
 
@@ -72,10 +72,10 @@ public class SmsGatewayForm : Form
         Controls.AddRange(new Control[]
         {
             _enabled,
-            Ui.Caption("API URL", 20, 108), _url,
-            Ui.Caption("Method", 20, 140), _method,
-            Ui.Caption("Body", 20, 172), _body, hint, bodyHint,
-            Ui.Caption("Auth header", 20, 228), _headerName, _headerValue,
+            _url, Ui.Caption("API URL", 20, 108),
+            _method, Ui.Caption("Method", 20, 140),
+            _body, Ui.Caption("Body", 20, 172), hint, bodyHint,
+            _headerName, _headerValue, Ui.Caption("Auth header", 20, 228),
             info2, test, ok, cancel, header,
         });
         AcceptButton = ok;
