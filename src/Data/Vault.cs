@@ -197,7 +197,8 @@ public class Vault
             }
             // A log entry already present (same PC, same time) is not added again, so merging the
             // same backup twice keeps one copy of its history.
-            Store.Logs.AddRange(incoming.Logs.Where(l => !Store.Logs.Any(x => x.PcId == l.PcId && x.At == l.At)).ToList());
+            var known = Store.Logs.Select(l => (l.PcId, l.At)).ToHashSet();
+            Store.Logs.AddRange(incoming.Logs.Where(l => !known.Contains((l.PcId, l.At))));
         }
         Save();
         // The count is of clients in the backup, not of clients newly added.
