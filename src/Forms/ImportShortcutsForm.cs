@@ -104,9 +104,9 @@ public class ImportShortcutsForm : Form
             return;
         }
 
-        // IDs already stored in the vault, across every client and every PC, are compared
-        // case-insensitively so that a shortcut for a known PC shows up greyed out and is never
-        // imported twice.
+        // IDs already stored in the vault, across every client and every PC, and IDs met earlier in
+        // this scan are compared case-insensitively so that a shortcut for a known PC shows up
+        // greyed out and is never imported twice.
         var known = _vault.Store.Clients.SelectMany(c => c.Pcs).Select(p => p.AnyDeskId)
                           .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -142,7 +142,7 @@ public class ImportShortcutsForm : Form
                 File = Path.GetFileName(path),
                 ClientName = clientName,
                 AnyDeskId = id,
-                AlreadyKnown = known.Contains(id)
+                AlreadyKnown = !known.Add(id)
             });
         }
 
