@@ -185,7 +185,7 @@ public static class Recovery
         // Splitting at most in two leaves any later '@' inside the domain part.
         var parts = email.Split('@', 2);
         var local = parts[0];
-        var shown = local.Length <= 2 ? local[..1] : local[..2];
+        var shown = local.Length <= 2 ? local[..Math.Min(1, local.Length)] : local[..2];
         // At least three stars, so a short name doesn't give away its length.
         return shown + new string('*', Math.Max(3, local.Length - shown.Length)) + "@" + parts[1];
     }
