@@ -148,7 +148,7 @@ public class RecoveryTests
                 Set(forgot, "_code", code);
                 Set(forgot, "_key", key.ToLowerInvariant().Replace("-", " "));
                 Set(forgot, "_pwd", "newpass1");
-                Set(forgot, "_pwd2", "newpass1");
+                Set(forgot, "_confirm", "newpass1");
                 ClickButton(forgot, "Reset password and unlock");
             },
             Answer(DialogResult.OK), Answer(DialogResult.OK),

@@ -25,7 +25,7 @@ public class ForgotPasswordForm : Form
     readonly TextBox _code = Ui.Field(170, 190, 140);
     readonly TextBox _key = Ui.Field(170, 226, 330);
     readonly TextBox _pwd = Ui.Field(170, 276, 330, password: true);
-    readonly TextBox _pwd2 = Ui.Field(170, 308, 330, password: true);
+    readonly TextBox _confirm = Ui.Field(170, 308, 330, password: true);
     readonly Button _sendBtn;
     readonly Button _reset;
     readonly Label _status;
@@ -74,7 +74,7 @@ public class ForgotPasswordForm : Form
             Wide(Ui.Caption("6-digit code", 20, 190)), _code,
             Wide(Ui.Caption("Recovery key", 20, 226)), _key, note,
             Wide(Ui.Caption("New password", 20, 276)), _pwd,
-            Wide(Ui.Caption("Type it again", 20, 308)), _pwd2,
+            Wide(Ui.Caption("Type it again", 20, 308)), _confirm,
             _reset, cancel, warn, head });
         CancelButton = cancel;
 
@@ -164,7 +164,7 @@ public class ForgotPasswordForm : Form
         // The new password is checked before unwrapping, so a rejected password doesn't use up the
         // code.
         if (pwd.Length < 6) { Ui.Error(this, "Please use at least 6 characters for the new master password."); return; }
-        if (pwd != _pwd2.Text) { Ui.Error(this, "The two passwords do not match."); return; }
+        if (pwd != _confirm.Text) { Ui.Error(this, "The two passwords do not match."); return; }
 
         var key = Recovery.TryUnwrapVaultKey(_info, _key.Text);
         if (key is null)

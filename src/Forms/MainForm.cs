@@ -294,8 +294,8 @@ public class MainForm : Form, IMessageFilter
     private void RefreshTree()
     {
         // Remember which node is selected before the rebuild
-        Guid? selectedPc = (_tree.SelectedNode?.Tag as PcRef)?.Pc.Id
-                           ?? (_tree.SelectedNode?.Tag as Client)?.Id;
+        Guid? selectedId = (_tree.SelectedNode?.Tag as PcRef)?.Pc.Id
+                         ?? (_tree.SelectedNode?.Tag as Client)?.Id;
 
         _tree.BeginUpdate();
         _tree.Nodes.Clear();
@@ -326,11 +326,11 @@ public class MainForm : Form, IMessageFilter
                 {
                     var pcNode = new TreeNode(pc.Display) { Tag = new PcRef { Client = client, Pc = pc } };
                     clientNode.Nodes.Add(pcNode);
-                    if (pc.Id == selectedPc) toSelect = pcNode;
+                    if (pc.Id == selectedId) toSelect = pcNode;
                 }
                 // Checked after the client's PCs. A given Guid matches at most one node, so only
                 // one of the two assignments takes effect.
-                if (client.Id == selectedPc) toSelect = clientNode;
+                if (client.Id == selectedId) toSelect = clientNode;
                 groupNode.Nodes.Add(clientNode);
             }
             _tree.Nodes.Add(groupNode);

@@ -51,7 +51,7 @@ public class SmsGatewayForm : Form
 
         var hint = new Label { Text = "Use {to} for the number and {text} for the message. Example:\nhttps://api.provider.com/send?key=ABC123&to={to}&msg={text}", Left = 120, Top = 200, Width = 400, Height = 30, ForeColor = Color.Gray, Font = new Font("Segoe UI", 7.5f), UseMnemonic = false };
         var bodyHint = new Label { Text = "POST body (leave empty for GET)", Left = 120, Top = 262, Width = 400, Height = 16, ForeColor = Color.Gray, Font = new Font("Segoe UI", 7.5f) };
-        var info2 = new Label { Text = "Works with Veevotech, BulkSMS.pk, Twilio, or any corporate SMS API.\nEach SMS is charged by the provider - email costs nothing.", Left = 20, Top = 288, Width = 500, Height = 34, ForeColor = Color.FromArgb(70, 70, 70), Font = new Font("Segoe UI", 8f) };
+        var providers = new Label { Text = "Works with Veevotech, BulkSMS.pk, Twilio, or any corporate SMS API.\nEach SMS is charged by the provider - email costs nothing.", Left = 20, Top = 288, Width = 500, Height = 34, ForeColor = Color.FromArgb(70, 70, 70), Font = new Font("Segoe UI", 8f) };
 
         var test = new Button { Text = "Send test SMS", Left = 20, Top = 336, Width = 140, Height = 32 };
         test.Click += (_, _) =>
@@ -76,7 +76,7 @@ public class SmsGatewayForm : Form
             _method, Ui.Caption("Method", 20, 140),
             _body, Ui.Caption("Body", 20, 172), hint, bodyHint,
             _headerName, _headerValue, Ui.Caption("Auth header", 20, 228),
-            info2, test, ok, cancel, header,
+            providers, test, ok, cancel, header,
         });
         AcceptButton = ok;
         CancelButton = cancel;

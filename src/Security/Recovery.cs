@@ -97,17 +97,17 @@ public static class Recovery
 
         // The recovery key is only useful if it can decrypt the vault key -
         // wrap the vault key under a key derived from it.
-        var keyA = Crypto.NewSalt();
-        var derivedA = Crypto.DeriveKey(key, keyA);
+        var vaultKeySalt = Crypto.NewSalt();
+        var wrappingKey = Crypto.DeriveKey(key, vaultKeySalt);
         // The salt is passed to Encrypt and read back with Crypto.ReadSalt when unwrapping, so
         // nothing else has to be stored beside the blob.
-        info.WrappedKey = Convert.ToBase64String(Crypto.Encrypt(vaultKey, derivedA, keyA));
+        info.WrappedKey = Convert.ToBase64String(Crypto.Encrypt(vaultKey, wrappingKey, vaultKeySalt));
 
-        var keyB = Crypto.NewSalt();
+        var recoveryKeySalt = Crypto.NewSalt();
         // The recovery key is stored in its normalized form, so unwrapping it later gives input
         // that Normalize leaves unchanged.
         info.WrappedRecoveryKey = Convert.ToBase64String(
-            Crypto.Encrypt(Encoding.UTF8.GetBytes(key), vaultKey, keyB));
+            Crypto.Encrypt(Encoding.UTF8.GetBytes(key), vaultKey, recoveryKeySalt));
     }
 
     /// <summary>Try to get the vault key back using the printed recovery key.</summary>
@@ -145,10 +145,10 @@ public static class Recovery
         string normalized;
         try
         {
-            var b = Convert.FromBase64String(info.WrappedRecoveryKey);
+            var blob = Convert.FromBase64String(info.WrappedRecoveryKey);
             // Only the old vault key can open this copy; it must be read before Arm replaces both
             // wrapped values under the new key.
-            normalized = Encoding.UTF8.GetString(Crypto.Decrypt(b, oldVaultKey));
+            normalized = Encoding.UTF8.GetString(Crypto.Decrypt(blob, oldVaultKey));
         }
         catch
         {
