@@ -129,7 +129,6 @@ public class Vault
         File.WriteAllBytes(tmp, encrypted);
         if (File.Exists(FilePath))
         {
-            // one-deep backup in case of a bad save
             var bak = FilePath + ".bak";
             // The previous file is copied to .bak before being replaced; only one generation is
             // kept.

@@ -1,7 +1,6 @@
 using Welvatro.Data;
 using Welvatro.Security;
 using Welvatro.Services;
-using Welvatro.Models;
 namespace Welvatro.Forms;
 
 /// <summary>
@@ -64,7 +63,6 @@ public class ForgotPasswordForm : Form
 
         _reset = Ui.PrimaryButton("Reset password and unlock", 230);
         _reset.Left = 300; _reset.Top = 356;
-        // Nothing can be checked until a code exists.
         _reset.Enabled = false;   // nothing is accepted until a code has been sent
         _reset.Click += DoReset;
         var cancel = new Button { Text = "Cancel", Left = 190, Top = 356, Width = 100, Height = 32, DialogResult = DialogResult.Cancel };

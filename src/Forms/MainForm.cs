@@ -126,7 +126,6 @@ public class MainForm : Form, IMessageFilter
             FixedPanel = FixedPanel.Panel1,
             SplitterWidth = 6
         };
-        var split = _split;
 
         // Left: search + tree
         var searchPanel = new Panel
@@ -162,8 +161,8 @@ public class MainForm : Form, IMessageFilter
             if (e.KeyCode == Keys.Delete) DeleteSelected();
         };
 
-        split.Panel1.Controls.Add(_tree);
-        split.Panel1.Controls.Add(searchPanel);
+        _split.Panel1.Controls.Add(_tree);
+        _split.Panel1.Controls.Add(searchPanel);
 
         // Right: details card
         var detail = new TableLayoutPanel
@@ -241,8 +240,8 @@ public class MainForm : Form, IMessageFilter
         detail.Controls.Add(histLabel, 0, 5);
         detail.Controls.Add(_history, 0, 6);
 
-        split.Panel2.Controls.Add(detail);
-        return split;
+        _split.Panel2.Controls.Add(detail);
+        return _split;
     }
 
     /// <summary>

@@ -63,7 +63,7 @@ internal static class Ui
             StartPosition = FormStartPosition.CenterParent,
             MaximizeBox = false,
             MinimizeBox = false,
-            ClientSize = new System.Drawing.Size(420, 130),
+            ClientSize = new Size(420, 130),
         };
         var lbl = new Label { Text = label, Left = 16, Top = 16, Width = 380, AutoSize = false, Height = 20 };
         var input = Field(16, 44, 386, secret);
